@@ -68,7 +68,7 @@ namespace MinecraftLauncher
         public static string Inside(string root, string relative)
         {
             // The trailing separator stops a sibling like C:\Game2 from passing as inside C:\Game.
-            string fullRoot = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(root, relative));
             if (!full.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)) throw new IOException("Недопустимый путь: " + relative);
             // Walks from the target up through every parent, refusing any that is a symlink or
@@ -172,7 +172,7 @@ namespace MinecraftLauncher
             if (feed.IsFile)
             {
                 if (!file.IsFile) throw new IOException("Локальный каталог должен ссылаться на локальный архив.");
-                string folder = Path.GetDirectoryName(feed.LocalPath), fullFolder = folder.TrimEnd('\\') + "\\";
+                string folder = Path.GetDirectoryName(feed.LocalPath), fullFolder = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // A local catalogue may only point at archives inside its own folder; Inside then
                 // rejects reparse points along that path.
                 if (!Path.GetFullPath(file.LocalPath).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase)) throw new IOException("Архив находится вне папки каталога.");

@@ -96,26 +96,7 @@ namespace MinecraftLauncher
                     // exception.
                     return ok ? 0 : 2;
                 }
-                System.Windows.Application app = new System.Windows.Application();
-                app.ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;
-                if (args.Contains("--check") || args.Contains("--preview"))
-                {
-                    // Windows are created and closed only to load or capture them, so the app must
-                    // not shut down when the last one closes.
-                    app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                    System.Windows.Window launcher = UI.Window("Launcher.xaml"), publisher = UI.Window("Publisher.xaml");
-                    if (args.Contains("--preview")) { string path = Option(args, "--preview", null); UI.Capture(launcher, path); UI.Capture(publisher, Path.Combine(Path.GetDirectoryName(path), "publisher.png")); }
-                    else { launcher.Close(); publisher.Close(); }
-                    return 0;
-                }
-                app.DispatcherUnhandledException += delegate(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
-                {
-                    System.Windows.MessageBox.Show(e.Exception.GetBaseException().Message, "Minecraft Engine");
-                    // Marking the exception handled keeps the player window open after the message
-                    // is shown.
-                    e.Handled = true;
-                };
-                new Player().Show(); app.Run(); return 0;
+                return Windows(args);
             }
             catch (Exception ex)
             {
@@ -127,10 +108,38 @@ namespace MinecraftLauncher
                 try { Core.AtomicText(Path.Combine(UI.AppFolder("MinecraftEnginePublisher"), "last-error.txt"), message); } catch { }
                 // A message box is shown only for a plain launch; command-line runs report through
                 // stderr and the exit code.
-                if (args.Length == 0) System.Windows.MessageBox.Show(message, "Minecraft Engine", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                if (args.Length == 0) ShowError(message);
                 return 1;
             }
         }
+        /// <summary>
+        /// The WPF part lives in its own method so that a host without WPF can still run the
+        /// command-line modes of Main.
+        /// </summary>
+        private static int Windows(string[] args)
+        {
+            System.Windows.Application app = new System.Windows.Application();
+            app.ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;
+            if (args.Contains("--check") || args.Contains("--preview"))
+            {
+                // Windows are created and closed only to load or capture them, so the app must
+                // not shut down when the last one closes.
+                app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+                System.Windows.Window launcher = UI.Window("Launcher.xaml"), publisher = UI.Window("Publisher.xaml");
+                if (args.Contains("--preview")) { string path = Option(args, "--preview", null); UI.Capture(launcher, path); UI.Capture(publisher, Path.Combine(Path.GetDirectoryName(path), "publisher.png")); }
+                else { launcher.Close(); publisher.Close(); }
+                return 0;
+            }
+            app.DispatcherUnhandledException += delegate(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+            {
+                System.Windows.MessageBox.Show(e.Exception.GetBaseException().Message, "Minecraft Engine");
+                // Marking the exception handled keeps the player window open after the message
+                // is shown.
+                e.Handled = true;
+            };
+            new Player().Show(); app.Run(); return 0;
+        }
+        private static void ShowError(string message) { System.Windows.MessageBox.Show(message, "Minecraft Engine", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand); }
         /// <summary>
         /// Returns null when no settings file or no stored credential exists; the credential is
         /// DPAPI-protected for the current Windows user.
