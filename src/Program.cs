@@ -137,7 +137,10 @@ namespace MinecraftLauncher
                 // is shown.
                 e.Handled = true;
             };
-            new Player().Show(); app.Run(); return 0;
+            // The same EXE shows the publisher when it is started under Core.PublisherName.
+            if (string.Equals(Path.GetFileName(UI.Exe), Core.PublisherName, StringComparison.OrdinalIgnoreCase)) new Publisher().Show();
+            else new Player().Show();
+            app.Run(); return 0;
         }
         private static void ShowError(string message) { System.Windows.MessageBox.Show(message, "Minecraft Engine", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand); }
         /// <summary>
