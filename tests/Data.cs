@@ -63,12 +63,12 @@ namespace MinecraftLauncher.Tests
         }
 
         /// <summary>
-        /// Every file of the build stands in the game folder with the same text.
+        /// Every file of the build stands in the game folder with the same content.
         /// </summary>
         public static void SameFiles(string build, string root)
         {
             foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
-                Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(root, file.Substring(build.Length + 1))));
+                Assert.Equal(Core.Hash(file), Core.Hash(Path.Combine(root, file.Substring(build.Length + 1))));
         }
     }
 }

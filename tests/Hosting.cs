@@ -14,6 +14,22 @@ namespace MinecraftLauncher.Tests
         public const string Token = "github_pat_stand-in";
         public static readonly string Pages = Data.Folder();
         public static readonly HostingStandIn Server = new HostingStandIn(Token, Pages);
+        public static readonly string Wrangler = Stubs();
+
+        /// <summary>
+        /// Puts stubs/ first on PATH, where Cloudflare.Run finds node.exe, and copies
+        /// stubs/wrangler.js into Pages, where it deploys the projects that Server serves.
+        /// </summary>
+        static string Stubs()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder);
+            folder = Path.Combine(folder, "stubs");
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            string wrangler = Path.Combine(Pages, "wrangler.js");
+            File.Copy(Path.Combine(folder, "wrangler.js"), wrangler);
+            return wrangler;
+        }
 
         public static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
