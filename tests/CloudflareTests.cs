@@ -22,9 +22,9 @@ namespace MinecraftLauncher.Tests
             return project;
         }
 
-        static string[] Upload(string project, string account = Account)
+        static string[] Upload(string project, params string[] more)
         {
-            return new[] { "--cloudflare", project, "--cloudflare-account", account, "--wrangler", Hosting.Wrangler };
+            return new[] { "--cloudflare", project, "--cloudflare-account", Account, "--wrangler", Hosting.Wrangler }.Concat(more).ToArray();
         }
 
         static Feed Public(string project) { return Core.Fetch(Cloudflare.FeedUrl(project), CancellationToken.None); }
@@ -37,7 +37,7 @@ namespace MinecraftLauncher.Tests
             byte[] engine = new byte[Cloudflare.ChunkSize + 65536];
             new Random(1).NextBytes(engine);
             File.WriteAllBytes(Path.Combine(build, "minecraft_engine.exe"), engine);
-            Assert.Equal(0, Data.Publish(build, channel, "1.0", Upload(project).Concat(new[] { "--first-upload" }).ToArray()));
+            Assert.Equal(0, Data.Publish(build, channel, "1.0", Upload(project, "--first-upload")));
             Feed feed = Public(project);
             Release release = Assert.Single(feed.versions);
             Assert.Equal(2, release.parts.Count);
@@ -51,15 +51,12 @@ namespace MinecraftLauncher.Tests
         public void ASecondVersionKeepsTheFirstAndClashesAreRefused()
         {
             string project = Project(), channel = Path.Combine(Data.Folder(), "channel");
-            Assert.Equal(0, Data.Publish(Data.Build("1.0"), channel, "1.0", Upload(project).Concat(new[] { "--first-upload" }).ToArray()));
+            Assert.Equal(0, Data.Publish(Data.Build("1.0"), channel, "1.0", Upload(project, "--first-upload")));
             Assert.Equal(0, Data.Publish(Data.Build("2.0"), channel, "2.0", Upload(project)));
             Assert.Equal(new[] { "2.0", "1.0" }, Public(project).versions.Select(x => x.id));
-            string notes = Path.Combine(Data.Folder(), "notes.txt"); File.WriteAllText(notes, "");
-            string[] third = { "--publish", "--build", Data.Build("3.0"), "--channel", channel, "--version", "3.0", "--notes-file", notes, "--first-upload" };
-            Assert.Contains("Первая публикация допустима только в пустой Pages проект", Hosting.Refused(third.Concat(Upload(project)).ToArray()));
+            Assert.Contains("Первая публикация допустима только в пустой Pages проект", Hosting.Refused(Data.PublishArgs(Data.Build("3.0"), channel, "3.0", Upload(project, "--first-upload"))));
             // Another channel packs 1.0 from another build; Pages already has 1.0.
-            string[] again = { "--publish", "--build", Data.Build("1.0 again"), "--channel", Path.Combine(Data.Folder(), "channel"), "--version", "1.0", "--notes-file", notes };
-            Assert.Contains("Этот номер уже опубликован с другой сборкой", Hosting.Refused(again.Concat(Upload(project)).ToArray()));
+            Assert.Contains("Этот номер уже опубликован с другой сборкой", Hosting.Refused(Data.PublishArgs(Data.Build("1.0 again"), Path.Combine(Data.Folder(), "channel"), "1.0", Upload(project))));
             Assert.Equal(new[] { "2.0", "1.0" }, Public(project).versions.Select(x => x.id));
         }
 
@@ -67,7 +64,7 @@ namespace MinecraftLauncher.Tests
         public void UploadNeedsASignInThatLoginRecords()
         {
             string project = Project(), build, channel = Data.Channel("1.0", out build), account = Guid.NewGuid().ToString("N");
-            string[] upload = new[] { "--publish", "--build", build, "--channel", channel, "--version", "1.0", "--upload-only", "--first-upload" }.Concat(Upload(project, account)).ToArray();
+            string[] upload = Data.PublishArgs(build, channel, "1.0", Upload(project, "--upload-only", "--first-upload").Select(x => x == Account ? account : x).ToArray());
             Assert.Contains("Cloudflare не завершил операцию", Hosting.Refused(upload));
             Cloudflare.Login(Hosting.Wrangler, account, delegate { });
             Assert.Equal(0, Data.Run(upload));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // Program.Main keeps its log path in a static field, and the stand-ins register process-wide
@@ -36,15 +37,17 @@ namespace MinecraftLauncher.Tests
 
         public static int Run(params string[] args) { return Program.Main(args); }
 
-        public static int Publish(string build, string channel, string id, params string[] more)
+        /// <summary>
+        /// The --publish command line for one version, with its title and notes, followed by more.
+        /// </summary>
+        public static string[] PublishArgs(string build, string channel, string id, params string[] more)
         {
             string notes = Path.Combine(Folder(), "notes.txt");
             File.WriteAllText(notes, "Что нового в " + id);
-            string[] args = { "--publish", "--build", build, "--channel", channel, "--version", id, "--title", "Версия " + id, "--notes-file", notes };
-            string[] all = new string[args.Length + more.Length];
-            args.CopyTo(all, 0); more.CopyTo(all, args.Length);
-            return Run(all);
+            return new[] { "--publish", "--build", build, "--channel", channel, "--version", id, "--title", "Версия " + id, "--notes-file", notes }.Concat(more).ToArray();
         }
+
+        public static int Publish(string build, string channel, string id, params string[] more) { return Run(PublishArgs(build, channel, id, more)); }
 
         /// <summary>
         /// A channel with one published version of a fresh build; returns the channel folder.

@@ -46,8 +46,7 @@ namespace MinecraftLauncher.Tests
             Assert.Equal(0, Data.Publish(Data.Build("2.0"), channel, "2.0", "--github", repository));
             Assert.Equal(new[] { "2.0", "1.0" }, Ids(repository));
             // Another channel packs 1.0 anew; GitHub already lists it.
-            string notes = Path.Combine(Data.Folder(), "notes.txt"); File.WriteAllText(notes, "");
-            Assert.Contains("Версия уже опубликована на GitHub", Hosting.Refused("--publish", "--build", Data.Build("1.0 again"), "--channel", Path.Combine(Data.Folder(), "channel"), "--version", "1.0", "--notes-file", notes, "--github", repository));
+            Assert.Contains("Версия уже опубликована на GitHub", Hosting.Refused(Data.PublishArgs(Data.Build("1.0 again"), Path.Combine(Data.Folder(), "channel"), "1.0", "--github", repository)));
             Assert.Equal(new[] { "2.0", "1.0" }, Ids(repository));
         }
 
@@ -55,7 +54,7 @@ namespace MinecraftLauncher.Tests
         public void GitHubRefusesAWrongTokenAndAPrivateRepository()
         {
             string build, channel = Data.Channel("1.0", out build), repository = Repository();
-            string[] upload = { "--publish", "--build", build, "--channel", channel, "--version", "1.0", "--upload-only", "--github", repository };
+            string[] upload = Data.PublishArgs(build, channel, "1.0", "--upload-only", "--github", repository);
             Assert.Contains("GitHub: репозиторий или выпуск не найден", Hosting.Refused(upload.Select(x => x == repository ? "author/missing" : x).ToArray()));
             upload[upload.Length - 1] = Repository(true);
             Assert.Contains("Репозиторий должен быть публичным", Hosting.Refused(upload));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using MinecraftLauncher.StandIns;
 using Xunit;
 
@@ -39,9 +40,7 @@ namespace MinecraftLauncher.Tests
         public static string Refused(params string[] args)
         {
             string log = Path.Combine(Data.Folder(), "run.log");
-            string[] all = new string[args.Length + 2];
-            args.CopyTo(all, 0); all[args.Length] = "--log"; all[args.Length + 1] = log;
-            Assert.Equal(1, Data.Run(all));
+            Assert.Equal(1, Data.Run(args.Concat(new[] { "--log", log }).ToArray()));
             return File.ReadAllText(log);
         }
     }
