@@ -16,7 +16,7 @@ using System.Web.Script.Serialization;
 
 namespace MinecraftLauncher.StandIns
 {
-    public sealed class HostingStandIn : IWebRequestCreate, IDisposable
+    public sealed class HostingStandIn : IWebRequestCreate
     {
         sealed class Asset { public long id; public string name; public byte[] data; }
         sealed class Release { public long id; public string tag, name, body; public bool draft; public List<Asset> assets = new List<Asset>(); }
@@ -159,7 +159,5 @@ namespace MinecraftLauncher.StandIns
         }
 
         static Dictionary<string, object> Describe(Asset asset) { return new Dictionary<string, object> { { "id", asset.id }, { "name", asset.name }, { "size", asset.data.Length } }; }
-
-        public void Dispose() { listener.Close(); }
     }
 }
