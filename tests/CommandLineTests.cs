@@ -61,13 +61,13 @@ namespace MinecraftLauncher.Tests
         public void ExportLauncherAppendsTheFeedOnce()
         {
             string folder = Data.Folder(), first = Path.Combine(folder, "first.exe"), second = Path.Combine(folder, "second.exe");
-            string template = Path.Combine(Path.GetDirectoryName(UI.Exe), Core.LauncherName);
+            byte[] original = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(UI.Exe), Core.LauncherName));
             Assert.Equal(0, Data.Run("--export-launcher", "--output", first, "--source", "https://example.org/feed.json"));
             // An exported copy used as the template again loses its old settings.
             Core.ExportLauncher(first, second, "https://example.org/other.json");
             foreach (string exported in new[] { first, second })
             {
-                byte[] bytes = File.ReadAllBytes(exported), original = File.ReadAllBytes(template);
+                byte[] bytes = File.ReadAllBytes(exported);
                 Assert.Equal(original, bytes.Take(original.Length));
                 string tail = Encoding.UTF8.GetString(bytes, original.Length, bytes.Length - original.Length);
                 Assert.StartsWith(Core.ConfigMarker, tail);

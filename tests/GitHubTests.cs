@@ -19,7 +19,7 @@ namespace MinecraftLauncher.Tests
             return repository;
         }
 
-        static string[] Ids(string repository) { return Core.Fetch(GitHub.FeedUrl(repository), CancellationToken.None).versions.Select(x => x.id).ToArray(); }
+        static Feed Public(string repository) { return Core.Fetch(GitHub.FeedUrl(repository), CancellationToken.None); }
 
         [Fact]
         public void PublishToGitHubThenInstallFromIt()
@@ -27,7 +27,7 @@ namespace MinecraftLauncher.Tests
             string repository = Repository(), build = Data.Build("1.0"), channel = Path.Combine(Data.Folder(), "channel"), root = Path.Combine(Data.Folder(), "game");
             Assert.Equal(0, Data.Publish(build, channel, "1.0", "--github", repository));
             Assert.Equal(GitHub.FeedUrl(repository), File.ReadAllText(Path.Combine(channel, "published-url.txt")));
-            Feed feed = Core.Fetch(GitHub.FeedUrl(repository), CancellationToken.None);
+            Feed feed = Public(repository);
             Release local = Core.Read<Feed>(Path.Combine(channel, "feed.json")).versions[0], remote = Assert.Single(feed.versions);
             string direct = "https://github.com/" + repository + "/releases/download/game-1.0/";
             Assert.Equal(direct + Path.GetFileName(local.url), remote.url);
@@ -44,10 +44,10 @@ namespace MinecraftLauncher.Tests
             string repository = Repository(), channel = Path.Combine(Data.Folder(), "channel");
             Assert.Equal(0, Data.Publish(Data.Build("1.0"), channel, "1.0", "--github", repository));
             Assert.Equal(0, Data.Publish(Data.Build("2.0"), channel, "2.0", "--github", repository));
-            Assert.Equal(new[] { "2.0", "1.0" }, Ids(repository));
+            Assert.Equal(new[] { "2.0", "1.0" }, Public(repository).versions.Select(x => x.id));
             // Another channel packs 1.0 anew; GitHub already lists it.
             Assert.Contains("Версия уже опубликована на GitHub", Hosting.Refused(Data.PublishArgs(Data.Build("1.0 again"), Path.Combine(Data.Folder(), "channel"), "1.0", "--github", repository)));
-            Assert.Equal(new[] { "2.0", "1.0" }, Ids(repository));
+            Assert.Equal(new[] { "2.0", "1.0" }, Public(repository).versions.Select(x => x.id));
         }
 
         [Fact]
