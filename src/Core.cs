@@ -88,7 +88,7 @@ namespace MinecraftLauncher
             if (Required.Contains(name, StringComparer.OrdinalIgnoreCase)) return true;
             if (name == "ОБНОВЛЕНИЕ.txt") return true;
             // Any simple .md name is allowed except the two listed, which are never shipped.
-            if (Regex.IsMatch(name, @"^[A-Za-z0-9_-]+\.md$", RegexOptions.IgnoreCase) && name != "AGENTS.md" && name != "CLAUDE.md") return true;
+            if (Regex.IsMatch(name, @"^[A-Za-z0-9_-]+\.md$", RegexOptions.IgnoreCase) && !name.Equals("AGENTS.md", StringComparison.OrdinalIgnoreCase) && !name.Equals("CLAUDE.md", StringComparison.OrdinalIgnoreCase)) return true;
             // License files are the only entries allowed in a subfolder, and only under licenses/.
             return Regex.IsMatch(name, @"^licenses/[A-Za-z0-9_.-]+\.txt$", RegexOptions.IgnoreCase);
         }
@@ -372,7 +372,7 @@ namespace MinecraftLauncher
                 Validate(feed);
                 if (feed.versions.Any(x => string.Equals(x.id, id, StringComparison.OrdinalIgnoreCase))) throw new IOException("Эта версия уже опубликована. Используйте новый номер версии.");
                 CheckNotRunning(build);
-                var files = new SortedDictionary<string, string>(StringComparer.Ordinal);
+                var files = new SortedDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string required in Required) { string path = Inside(build, required); if (!File.Exists(path)) throw new IOException("В сборке отсутствует " + required); files.Add(required, Hash(path)); }
                 // Only files in the top level of the build that SafeName accepts are packaged;
                 // anything else is left out silently.

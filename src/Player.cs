@@ -348,10 +348,11 @@ namespace MinecraftLauncher
                     // Недоступный источник не должен запрещать обычный запуск.
                     //
                     if (!File.Exists(cache)) throw;
-                    feed = Core.Read<Feed>(cache);
+                    var cached = Core.Read<Feed>(cache);
                     // A cached file may be stale or damaged, so it is checked the same way a fresh
                     // response would be before it is used.
-                    Core.Validate(feed);
+                    Core.Validate(cached);
+                    feed = cached;
                     Status(
                         "Нет связи. Показан сохранённый каталог; установленную игру можно запускать.",
                         0);
